@@ -66,6 +66,9 @@ public const int cOffline = 161;
 /// <summary>SwitchBot's statusCode for a hub reporting offline.</summary>
 public const int cHubOffline = 171;
 
+/// <summary>The manufacturer every SwitchBot model reports.</summary>
+public const string Manufacturer = "SwitchBot";
+
 #region Account
 
 /// <summary>
@@ -383,10 +386,10 @@ public int interval()
 {
     if (onConsole != null) onConsole("SwitchBot: determining cloud-pace interval");
     var held = devices;
-    // Counts one status call per distinct RequestId plus one for scenes. Example: 30 ids make 31
+    // Counts one status call per distinct DeviceId plus one for scenes. Example: 30 ids make 31
     // calls, 31 × 86400 / 7000 = 382.6, rounded up to 383 s, which beats the 300 s default. With
     // 20 ids, 21 calls give 260 s and the 300 s default wins.
-    var calls = held.Select(x => x.RequestId).Distinct().Count() + 1;  // +1 for the scenes call
+    var calls = held.Select(x => x.DeviceId).Distinct().Count() + 1;  // +1 for the scenes call
     var paced = (int)Math.Ceiling(calls * 86400.0 / cBudget);
     var supplied = pollingSeconds <= 0 ? cDefault : pollingSeconds;
     return Math.Max(supplied, paced);
@@ -670,11 +673,13 @@ private void enqueue(Action send, string what)
 /// <summary>
 /// Fires one device command through the serial command worker.
 /// </summary>
-internal void sendCommand(ISwitchBotDevice device, string command, object value)
+internal void sendCommand(ISwitchBotDevice device, string command, object value = null)
 {
     if (onConsole != null) onConsole(string.Format("SwitchBot: one command in - device {0}, command {1}, value {2}", device.DeviceId, command, value));
     // The lambda discards send's result, so failures surface only through onError.
     enqueue(() => send(device, command, value), command);
+    // A device set travelling by this command is read again until it settles.
+    if (device.isMoving) followUp(device, cFollowMax);
 }
 
 /// <summary>

@@ -66,7 +66,7 @@ namespace SOLNOTEC.Devices
 
                 bool? offline = SwitchBotJson.flag(listed["offline"]);
 
-                if (offline.HasValue && offline == false)
+                if (offline.HasValue && offline == true)
                 {
                     device.isAvailable = false;
                     return;
@@ -98,7 +98,7 @@ namespace SOLNOTEC.Devices
 
             bool? absent = SwitchBotJson.flag(status["isAbsent"]);
 
-            if (absent.HasValue && absent == false)
+            if (absent.HasValue && absent == true)
             {
                 device.isAvailable = false;
                 return;

@@ -66,6 +66,16 @@ namespace SOLNOTEC.Devices
         public static readonly string[] Meters = { "hub2", "outdoormeter", "outdoormeterpro", "outdoormetertowel", "datameter", "datameterpluscb3", "datameterplusir", "datameterplusrgbir", "datameterplusdrop" };
 
         /// <summary>
+        /// The Meter Plus code among Meters.
+        /// </summary>
+        public const string MeterPlus = "datameterplusir";
+
+        /// <summary>
+        /// The Meter Plus code with CO2 among Meters.
+        /// </summary>
+        public const string MeterPlusCO2 = "datameterpluscb3";
+
+        /// <summary>
         /// Fan kind classes.
         /// </summary>
         public static readonly string[] Fans = { "fan1", "Battery Circulator Fan" };
@@ -90,10 +100,9 @@ namespace SOLNOTEC.Devices
         {
             string normalized = norm(type);
 
-            // Only the deviceType is normalised, not the list entries, and the comparison is
-            // exact. Each entry therefore matches only a deviceType whose normalised form equals
-            // it, and an empty list returns false.
-            return types.Any<string>(delegate(string entry) { return entry == normalized; });
+            // The deviceType and each list entry are normalised alike, so "Blind Tilt" matches
+            // blindtilt; an empty list returns false.
+            return types.Any<string>(delegate(string entry) { return norm(entry) == normalized; });
         }
 
         /// <summary>

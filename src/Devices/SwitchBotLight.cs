@@ -322,7 +322,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            Owner.sendCommand(this, "brightness", (int)Math.Max(cct.min, Math.Min(cct.max, T)));
+            Owner.sendCommand(this, "SetColorTemperature", (int)Math.Max(cct.min, Math.Min(cct.max, T)));
         }
 
         public override void setTV()

@@ -26,7 +26,7 @@ namespace SOLNOTEC.Devices
             ID = "scenes";
             Name = "Scenes";
             Model = "Scenes";
-            Manufacturer = SwitchBotApi.Manufacturer;
+            Manufacturer = SOLNOTECSwitchBot.Manufacturer;
             isInitialized = true;
         }
 
@@ -56,7 +56,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("scenes: press index {0}", index));
             // Out-of-range indexes are ignored, which includes any press while the list is empty.
             if (index < 0 || index >= list.Count) return;
-            Owner.sendCommand(list[index].Key, Names()[index]);
+            Owner.executeScene(list[index].Key, Names()[index]);
         }
     }
 }
