@@ -221,7 +221,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 				if (key == linkedKey)
 					return;
 
-				linkInBackground(key, () => api.getDevices(seconds));
+				linkInBackground(key, () => { api.pollingSeconds = seconds; api.Link(token, secret); });
 			}
 
 			catch (Exception ex)
@@ -296,7 +296,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 					return _buttonList(scene, av.my(-52963137), scene.Names(), catMin: 50);
 
 				case SwitchBotRelay relay:
-					if (relay.Category == SOLNOTECSwitchCat.outlet)
+					if (relay.Category == SOLNOTECSwitchCat.Relay)
 						return new CPLLCSDKPairedOutlet(this, relay, _testing());
 
 					return new CPLLCSDKPairedSwitch(this, relay, _testing(), null, null, null, null, null, null, false);
