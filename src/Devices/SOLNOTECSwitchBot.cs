@@ -708,6 +708,7 @@ private bool? send(ISwitchBotDevice device, string command, object value)
     if (statusCode == cOffline || statusCode == cHubOffline)
     {
         device.asBase.isAvailable = false;
+        if (onUpdate != null) onUpdate(device.asBase);
         if (onError != null) onError("SwitchBot: " + device.asBase.Name + " " + (statusCode == cHubOffline ? "is offline (its hub is down)" : "is offline"));
         return false;
     }

@@ -185,6 +185,7 @@ namespace SOLNOTEC.Devices
                 {
                     // T is clamped to the cct range, so 2200 becomes 2700.
                     T = (int)Math.Max(cct.min, Math.Min(cct.max, temperature.Value));
+                    Mode = SOLNOTECLightMode.cct;
                 }
                 else if (takeHSV)
                 {
