@@ -18,6 +18,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using Newtonsoft.Json.Linq;
 
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.SwitchBot.Platform;
 
@@ -123,7 +124,7 @@ namespace Example
 
         private static SOLNOTECBaseDevice model(ConfigurableDriverEntity device)
         {
-            return (SOLNOTECBaseDevice)device.GetType().GetProperty("pairedDevice").GetValue(device);
+            return ((CPLLCSDKExtensionBase)device).Device;
         }
 
         // One typed operation on a device model; false when the model has no such operation.

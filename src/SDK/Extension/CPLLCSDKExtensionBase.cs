@@ -33,7 +33,6 @@ namespace SOLNOTEC.SDK.Extension
 			: base(id)
 		{
 			Device = device;
-			Pairing = pairing;
 			_module = GetType().Name;
 		}
 
@@ -43,8 +42,6 @@ namespace SOLNOTEC.SDK.Extension
 		public CPLLCSDKDeviceModel Settings { get { return _settings; } }
 
 		public SOLNOTECBaseDevice Device { get; protected set; }
-
-		public DriverImplementationResources Pairing { get; private set; }
 
 		public bool isLicensed { get; set; }
 

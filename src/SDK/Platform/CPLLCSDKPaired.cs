@@ -27,7 +27,6 @@ namespace SOLNOTEC.SDK.Platform
 		protected CPLLCSDKPaired(CPLLCSDKPlatform owner, T device, bool testing, DeviceUxCategory category, string coverType)
 			: base(owner, device.ID)
 		{
-			pairedDevice = device;
 			Device = device;
 			UxCategory = category;
 			isTesting = testing;
@@ -40,9 +39,9 @@ namespace SOLNOTEC.SDK.Platform
 		}
 
 		/// <summary>
-		/// The device model the host drives
+		/// The device model the host drives: the extension's Device
 		/// </summary>
-		public T pairedDevice { get; private set; }
+		public T pairedDevice { get { return (T)Device; } }
 
 		public override void updateDevice(SOLNOTECBaseDevice device)
 		{
@@ -53,7 +52,6 @@ namespace SOLNOTEC.SDK.Platform
 			if (paired == null)
 				return;
 
-			pairedDevice = paired;
 			Device = paired;
 		}
 

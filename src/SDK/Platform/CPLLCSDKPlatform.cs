@@ -42,10 +42,9 @@ namespace SOLNOTEC.SDK.Platform
 		private string _linkedKey;
 
 		/// <summary>
-		/// How the console lines name this platform, and the name of its fill-in parameters
+		/// How the console lines name this platform
 		/// </summary>
 		protected readonly string _module;
-		protected readonly string _name;
 
 		public Action<string> onConsole = null;
 
@@ -55,7 +54,6 @@ namespace SOLNOTEC.SDK.Platform
 			_resources = resources;
 			_descriptor = device;
 			_module = module;
-			_name = name;
 
 			_debug = new SOLNOTECDebugSwitch(GetType().Assembly, module, false);
 			_debug.onException = (area, ex) => onException(area, ex);
