@@ -41,8 +41,8 @@ namespace SOLNOTEC.Tests
             cloud.change("WATER1", e => e["deviceType"] = "toaster");
             using var a = link(cloud);
 
-            // 13 known entries, the dual relay counted twice; the unknown type gives nothing
-            Assert.Equal(14, a.devices.Count);
+            // 14 known entries, the dual relay counted twice; the unknown type gives nothing
+            Assert.Equal(15, a.devices.Count);
             Assert.DoesNotContain(a.devices, d => d.DeviceId == "WATER1");
             Assert.True(get<SwitchBotRelay>(a, "DUAL1:1").isOn);
             Assert.False(get<SwitchBotRelay>(a, "DUAL1:2").isOn);
@@ -101,6 +101,10 @@ namespace SOLNOTEC.Tests
             Assert.True(cloud.received("command CURTAIN1 setPosition 100,ff,ff"));
             shade.setStop();
             Assert.True(cloud.received("command CURTAIN1 pause default"));
+
+            // a Blind Tilt sends its reported direction around an even angle
+            get<SwitchBotShade>(a, "TILT1").setPosition(0.37);
+            Assert.True(cloud.received("command TILT1 setPosition up,36,up"));
         }
 
         [Fact]

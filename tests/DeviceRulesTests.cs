@@ -33,12 +33,14 @@ namespace SOLNOTEC.Tests
             Assert.False(SwitchBotKinds.isBroughtIn("toaster", listed("toaster")));
             Assert.False(SwitchBotKinds.isBroughtIn("curtain1", listed("curtain1", ", shadeFlag1:true, shadeFlag2:false")));
             Assert.True(SwitchBotKinds.isBroughtIn("curtain1", listed("curtain1", ", shadeFlag1:true")));
+            Assert.True(SwitchBotKinds.isBroughtIn("Blind Tilt", listed("Blind Tilt")));
 
             using var owner = new SOLNOTECSwitchBot();
             var dual = SwitchBotKinds.create(owner, listed("dualrelay"), null).Cast<SwitchBotRelay>().ToList();
             Assert.Equal(new[] { 1, 2 }, dual.Select(r => r.Channel));
             Assert.Equal(new[] { "D1:1", "D1:2" }, dual.Select(r => r.ID));
             Assert.All(dual, r => Assert.Equal("D1", r.DeviceId));
+            Assert.True(Assert.IsType<SwitchBotShade>(SwitchBotKinds.create(owner, listed("blind-tilt"), null).Single()).isTilt);
 
             Assert.Empty(SwitchBotKinds.create(owner, listed("bot"), json("{}")));
             Assert.IsType<SwitchBotRelay>(SwitchBotKinds.create(owner, listed("bot"), json("{mode:'switchMode'}")).Single());

@@ -79,7 +79,7 @@ namespace SOLNOTEC.Tests
                 using (var platform = create(cloud, resources))
                 {
                     Assert.Null(account(platform, Cloud.token, Cloud.secret));
-                    Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 16));
+                    Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 17));
 
                     var pairs = resources.PairedDevices.ToDictionary(p => p.Key.ControllerId, p => p);
                     Assert.IsType<CPLLCSDKPairedLight>(pairs["LIGHT1"].Key);
@@ -135,7 +135,7 @@ namespace SOLNOTEC.Tests
                     account(platform, Cloud.token, Cloud.secret);
                     System.Threading.Thread.Sleep(500);
                     Assert.Equal(1, platform.links);
-                    Assert.Equal(16, resources.PairedDevices.Count);
+                    Assert.Equal(17, resources.PairedDevices.Count);
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace SOLNOTEC.Tests
                 using (var platform = create(cloud, resources))
                 {
                     account(platform, Cloud.token, Cloud.secret);
-                    Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 16));
+                    Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 17));
                     var shade = paired<CPLLCSDKPairedShade>(resources, "CURTAIN1");
                     var changes = 0;
                     shade.StateChanged += (s, e) => changes++;
@@ -182,7 +182,7 @@ namespace SOLNOTEC.Tests
                         new KeyValuePair<string, object>(CPLLCSDKPlatformConfig.tempScaleKey, false));
                     Assert.True(Cloud.waitFor(() => platform.links == 1));
                     var categories = resources.PairedDevices.Select(p => p.Value).ToList();
-                    Assert.Equal(10, categories.Count);
+                    Assert.Equal(11, categories.Count);
                     Assert.DoesNotContain(DeviceUxCategory.Sensor, categories);
                     Assert.DoesNotContain(DeviceUxCategory.Fan, categories);
                     Assert.DoesNotContain(DeviceUxCategory.Outlet, categories);
@@ -208,7 +208,7 @@ namespace SOLNOTEC.Tests
                     using (var platform = create(cloud, resources))
                     {
                         account(platform, Cloud.token, Cloud.secret);
-                        Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 16));
+                        Assert.True(Cloud.waitFor(() => resources.PairedDevices.Count == 17));
                         var light = paired<CPLLCSDKPairedLight>(resources, "LIGHT1");
                         Assert.Null(platform.onConsole);
 

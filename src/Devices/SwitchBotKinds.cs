@@ -53,7 +53,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Shade kind classes, curtains included.
         /// </summary>
-        public static readonly string[] Shades = { "curtain1", "curtain2", "curtain3", "shade1", "shade2" };
+        public static readonly string[] Shades = { "curtain1", "curtain2", "curtain3", "shade1", "shade2", "Blind Tilt" };
 
         /// <summary>
         /// Lock kind classes.
