@@ -51,6 +51,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal(0.8, get<SwitchBotLight>(a, "LIGHT1").I, 3);
             Assert.Equal(21.5, get<SwitchBotReadings>(a, "METER1").temperature);
             Assert.True(get<SwitchBotLock>(a, "LOCK1").isOn);
+            Assert.Equal(SOLNOTECMoveState.closed, get<SwitchBotLock>(a, "LOCK1").state);
             Assert.Equal(SOLNOTECMoveState.opened, get<SwitchBotShade>(a, "CURTAIN1").state);
             Assert.Equal(50, get<SwitchBotFan>(a, "FAN1").speed.value);
             Assert.Equal(new[] { "Good Night", "Movie Time" }, a.scenes.Names());
@@ -163,6 +164,7 @@ namespace SOLNOTEC.Tests
             a.Refresh();
             Assert.True(Cloud.waitFor(() => updated.Contains(lk)));
             Assert.False(lk.isOn);
+            Assert.Equal(SOLNOTECMoveState.opened, lk.state);
         }
 
         [Fact]

@@ -86,6 +86,9 @@ namespace SOLNOTEC.Tests
             var changes = new ConcurrentQueue<bool>();
             var first = new SOLNOTECDebugSwitch(assembly, "test", false);
             var second = new SOLNOTECDebugSwitch(assembly, "test", false);
+            var console = Console.Out;
+            var printed = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(printed));
             try
             {
                 first.onChanged = value => changes.Enqueue(value);
@@ -97,10 +100,15 @@ namespace SOLNOTEC.Tests
                 Assert.True(Cloud.waitFor(() => first.isOn && changes.Contains(true), 5000));
                 File.Delete(common);
                 Assert.True(Cloud.waitFor(() => !first.isOn && changes.Contains(false), 5000));
+                // printouts end while debug is off and start again when it is back on
+                first.Log("while off");
 
                 string driver = Path.Combine(folder, assembly.GetName().Name);
                 File.WriteAllText(driver, "");
                 Assert.True(Cloud.waitFor(() => first.isOn, 5000));
+                first.Log("on again");
+                Assert.True(Cloud.waitFor(() => printed.ToString().Contains("test on again"), 5000));
+                Assert.DoesNotContain("while off", printed.ToString());
                 File.Delete(driver);
                 Assert.True(Cloud.waitFor(() => !first.isOn, 5000));
                 Assert.Equal(new[] { true, false, true, false }, changes.ToArray());
@@ -114,6 +122,7 @@ namespace SOLNOTEC.Tests
             {
                 first.Dispose();
                 second.Dispose();
+                Console.SetOut(console);
                 SOLNOTECLicenseFiles.directory = null;
                 Directory.Delete(folder, true);
             }

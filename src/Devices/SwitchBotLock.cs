@@ -137,7 +137,7 @@ namespace SOLNOTEC.Devices
                 // Only locked or lock count as locked; any other text, such as unlocked, gives
                 // false.
                 isOn = locked == "locked" || locked == "lock";
-                state = isOn ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
+                state = isOn ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
             }
             catch (Exception e)
             {

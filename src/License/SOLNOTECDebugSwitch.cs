@@ -152,11 +152,13 @@ namespace SOLNOTEC.License
                 if (debugNow == isOn)
                     return;
                 CrestronConsole.PrintLine(module + " " + driverVersion + " debug was " + (debugNow ? "off" : "on"));
-                // Only turning on touches the logger here. onChanged is raised after the lock is
-                // released.
+                // Turning on starts the logger and turning off stops it. onChanged is raised after
+                // the lock is released.
                 isOn = debugNow;               // turn on and off will not happen at the same time
                 if (debugNow)
                     activateLogger();           // driver starts printouts
+                else
+                    Logger.Stop();              // driver printouts end
             }
 
             onChanged?.Invoke(debugNow);

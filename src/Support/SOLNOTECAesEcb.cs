@@ -55,7 +55,9 @@ namespace SOLNOTEC.Support
 
             aes.Key = key;
 
-            return aes.CreateEncryptor();
+            var transform = aes.CreateEncryptor();
+            aes.Dispose();
+            return transform;
         }
 
         private static Byte[] _engine(Byte[] key, Byte[] data, Int32 offset, Int32 count, Boolean encrypt, Boolean padding)

@@ -386,12 +386,12 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			onConsole?.Invoke(_module + av.my(-52961676));
 
-			// A null list adds nothing. Titles are numbered from 1 within each call, so two pairs
-			// get titles for positions 1 and 2. A null value is stored as empty.
+			// A null list adds nothing. Titles go on from the lines already staged, so two pairs
+			// added to none get titles for positions 1 and 2. A null value is stored as empty.
 			var list = (display ?? Enumerable.Empty<KeyValuePair<string, string>>()).ToList();
 
 			for (int i = 0; i < list.Count; i++)
-				_display.Add(new string[] { String.Format(av.my(-52961764), i + 1), list[i].Key, list[i].Value ?? string.Empty });
+				_display.Add(new string[] { String.Format(av.my(-52961764), _display.Count + 1), list[i].Key, list[i].Value ?? string.Empty });
 		}
 
 		/// <summary>
