@@ -33,7 +33,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 		/// Static, so every platform instance hands the same descriptor object to the base
 		/// constructor.
 		/// </summary>
-		private static SOLNOTECBaseDevice _devices = new SOLNOTECBaseDevice { Name = av.my(-52962055), URL = av.my(-52962166) };
+		private static SOLNOTECBaseDevice _descriptor = new SOLNOTECBaseDevice { Name = av.my(-52962055), URL = av.my(-52962166) };
 
 		private SOLNOTECSwitchBot _api;
 
@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 		private readonly object _lock = new object();
        
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
- 			: base(args, resources, _devices, av.my(-52962011), av.my(-52962099))
+ 			: base(args, resources, _descriptor, av.my(-52962011), av.my(-52962099))
         {
             try
             {
@@ -98,7 +98,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 			_config().errorsOn(av.my(-53019534), new string[] { av.my(-53019534), av.my(-52962398) });
 
 			// Polling defaults to 300 seconds, bounded to 60 through 3600.
-			_config().addPollingSeconds(300, 60, 3600, av.my(-52962558), null);
+			_config().addPollingSeconds(SOLNOTECSwitchBot.cDefault, SOLNOTECSwitchBot.cMinimum, 3600, av.my(-52962558), null);
 
 			_config().addAsLights();
 			_config().addNativeSensors();
@@ -123,12 +123,12 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 
 				// True only when action is the enum's default value. _deviceSetup treats true as a
 				// full setup and false as an update.
-				var stage = (action == default(DataDrivenConfigurationController.ApplyConfigurationAction));
+				var all = (action == default(DataDrivenConfigurationController.ApplyConfigurationAction));
 
 				// Devices are set up only on the link step, and only if applying produced no
 				// errors.
 				if (isLinkStep(action, stepId) && (_errors().Count == 0))
-					_deviceSetup(stage);
+					_deviceSetup(all);
 			}
 
 			catch (Exception ex)
@@ -182,11 +182,11 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 					{
 						_api = new SOLNOTECSwitchBot();
 
-						var doFill = new FillIns(System.Reflection.Assembly.GetExecutingAssembly(), av.my(-52962099));
+						var fillIns = new FillIns(System.Reflection.Assembly.GetExecutingAssembly(), av.my(-52962099));
 
 						// The API address can be overridden by a parameter read from the executing
 						// assembly, falling back to the client's default.
-						_api.apiUrl = doFill.getParameter(av.my(-52962975), _api.apiUrl);
+						_api.apiUrl = fillIns.getParameter(av.my(-52962975), _api.apiUrl);
 
 						_api.onException = onException;
 
@@ -312,7 +312,7 @@ namespace SOLNOTEC.SDK.SwitchBot.Platform
 			// The category count is clamped between 1 and the number of buttons: 3 scenes with
 			// catMin 50 give 3, and an empty list still gives 1. Each name becomes a one-element
 			// row, saved state is off and the page title is the device name.
-			return new CPLLCSDKPairedButtonList(this, device, uiTitle, (string[])null, (string)null, Math.Max(1, Math.Min(catMin, buttons.Count)), _testing(), buttons.Select(b => new string[] { b }).ToList()) { Settings = { useSaveState = false, uiTitle = device.Name } };
+			return new CPLLCSDKPairedButtonList(this, device, uiTitle, null, null, Math.Max(1, Math.Min(catMin, buttons.Count)), _testing(), buttons.Select(b => new string[] { b }).ToList()) { Settings = { useSaveState = false, uiTitle = device.Name } };
 		}
 
 		private static SOLNOTECSensorKind _sensorKind(SwitchBotSensorKind kind)
