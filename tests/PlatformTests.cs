@@ -262,11 +262,11 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(new[] { "temperature=21", "humidity=" }, extension.lines().Select(l => l.Key + "=" + l.Value));
 
                 // Lines are found by their title: an unknown one changes nothing, a known one reaches the host.
-                var title = extension.nd.Lines[0][0];
+                var title = extension.hostDisplay.Lines[0][0];
                 extension.setDisplay("no such title", "x");
                 extension.setDisplay(title, "22");
                 Assert.Equal("temperature=22", extension.lines().Select(l => l.Key + "=" + l.Value).First());
-                Assert.Equal("22", extension.nd.Lines[0][3]);
+                Assert.Equal("22", extension.hostDisplay.Lines[0][3]);
 
                 extension.onLicenseStateChanged(false);
                 Assert.False(extension.isLicensed);

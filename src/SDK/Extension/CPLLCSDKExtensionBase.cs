@@ -57,7 +57,7 @@ namespace SOLNOTEC.SDK.Extension
 		/// <summary>
 		/// The display lines handed to the host
 		/// </summary>
-		public readonly CPLLCSDKDisplay nd = new CPLLCSDKDisplay();
+		public readonly CPLLCSDKDisplay hostDisplay = new CPLLCSDKDisplay();
 
 		/// <summary>
 		/// The errors found while applying the last step: field key -> message

@@ -95,7 +95,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// Common section for the SDK platform object, allows the extensions to call into the platform
 		/// </summary>
 		internal CPLLCSDKPlatform getPlatform() { return _owner; }
-		internal void setPlatform(CPLLCSDKPlatform _) { _owner = _; }
+		internal void setPlatform(CPLLCSDKPlatform owner) { _owner = owner; }
 
 		/// <summary>
 		/// Categorical assignment to the SIMPL+ UI section for extensions
@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// Allows other methods to know if Apply* (...) was called or that the device is waiting for context
 		/// </summary>
 		public bool hasApplied { get { return _applied; } }
-		internal void setApplied(bool _) { _applied = _; }
+		internal void setApplied(bool applied) { _applied = applied; }
 
 		/// <summary>
 		/// Remake the extension, much like new-ing the initial object
@@ -125,17 +125,14 @@ namespace SOLNOTEC.SDK.Platform
 		/// <param name="ex"></param>
 		public override void onException(string area, Exception ex)
 		{
-			// The delegate is copied before the null check, so a handler removed on another thread
-			// in between cannot cause a null invoke. With no subscriber, the exception is dropped.
-			var f = onExtensionException;
-
-			f?.Invoke(area, ex);
+			// With no subscriber, the exception is dropped.
+			onExtensionException?.Invoke(area, ex);
 		}
 
 		/// <summary>
 		/// Stays 0 until the first Dispose, which swaps it to 1.
 		/// </summary>
-		private int _disposeWrapper;
+		private int _disposed;
 
 		/// <summary>
 		/// Call this from the device blueprint...
@@ -147,7 +144,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			// Exchange returns the previous value, so a second or concurrent Dispose sees 1 and
 			// leaves without stopping polling or calling base.Dispose again.
-			if (Interlocked.Exchange(ref _disposeWrapper, 1) != 0)
+			if (Interlocked.Exchange(ref _disposed, 1) != 0)
 				return;
 
 			try
@@ -244,10 +241,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			setApplied(true);
 
-			// Copied before the null check, the same pattern as in onException.
-			var z = onNewDevice;
-
-			z?.Invoke(this);
+			onNewDevice?.Invoke(this);
 		}
 
 		/// <summary>
@@ -401,10 +395,10 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			onConsole?.Invoke(string.Format(av.my(-52961752), this._module, _display.Count));
 
-			// Every staged line is passed to nd, not just new ones, so a second call sends earlier
-			// lines again.
+			// Every staged line is passed to hostDisplay, not just new ones, so a second call sends
+			// earlier lines again.
 			foreach (var e in _display)
-				nd.addDisplay(e[0], e[1],av.my( -52961846), e[2]);
+				hostDisplay.addDisplay(e[0], e[1],av.my( -52961846), e[2]);
 		}
 
 		/// <summary>
@@ -446,7 +440,7 @@ namespace SOLNOTEC.SDK.Platform
 			e[2] = text ?? string.Empty;
 
 			if (showsDisplay)
-				nd?.setLive(e[0], e[2]);
+				hostDisplay?.setLive(e[0], e[2]);
 		}
 
 		/// <summary>
@@ -458,7 +452,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			// Pushes every stored value, including lines left unchanged since the last push.
 			foreach (var e in _display)
-				nd?.setLive(e[0], e[2]);
+				hostDisplay?.setLive(e[0], e[2]);
 		}
 
 		/// <summary>
@@ -485,9 +479,7 @@ namespace SOLNOTEC.SDK.Platform
 		/// <param name="text"></param>
 		private void forwardConsole(string text)
 		{
-			var fwd = onExtensionConsole;
-
-			fwd?.Invoke(text);
+			onExtensionConsole?.Invoke(text);
 		}
 	}
 }
