@@ -92,7 +92,7 @@ namespace SOLNOTEC.License
             SOLNOTECFileFlag[] readers = new SOLNOTECFileFlag[] { fileDebugDriver, fileDebugCommon };
             foreach (SOLNOTECFileFlag reader in readers)
             {
-                reader.onException = (message, exception) => onGetting(message, exception);
+                reader.onException = (message, exception) => onFlagException(message, exception);
                 // The flag value itself is ignored, because activateDebug reads both flags again.
                 reader.onChanged = (value) => activateDebug(value);
                 reader.Start();
@@ -103,7 +103,7 @@ namespace SOLNOTEC.License
 
             pollingDebugOn = new SOLNOTECPolling();
             pollingDebugOn.lowPriority = false;
-            pollingDebugOn.onException = (message, exception) => activateDebug(message, exception);
+            pollingDebugOn.onException = (message, exception) => onPollingException(message, exception);
             pollingDebugOn.onTimedout = () => pollDebugOn();
             // pollDebugOn is also called directly, so the first alsoOn result applies without
             // waiting for the first timeout.
@@ -173,7 +173,7 @@ namespace SOLNOTEC.License
                 Logger.displayMessage = (message) => log(message);
         }
 
-        void onGetting(string message, Exception exception)
+        void onFlagException(string message, Exception exception)
         {
             onException?.Invoke(message, exception);
         }
@@ -183,7 +183,7 @@ namespace SOLNOTEC.License
             activateDebug();
         }
 
-        void activateDebug(string message, Exception exception)     // works from polling
+        void onPollingException(string message, Exception exception)     // works from polling
         {
             // Polling errors are only reported; they do not change the debug state.
             onException?.Invoke(message, exception);
