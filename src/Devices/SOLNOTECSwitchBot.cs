@@ -318,8 +318,8 @@ public void Link(string token, string secret)
             lock (_requestLock)
             {
                 if (_disposed) return;
-                // A beat that captured the old value sees r != _generation at its next check and
-                // returns.
+                // A beat that captured the old value sees generation != _generation at its next
+                // check and returns.
                 _generation++;
                 this.token = (token ?? string.Empty).Trim();
                 this.secret = (secret ?? string.Empty).Trim();
@@ -385,11 +385,10 @@ public void Link(string token, string secret)
 public int interval()
 {
     if (onConsole != null) onConsole("SwitchBot: determining cloud-pace interval");
-    var held = devices;
     // Counts one status call per distinct DeviceId plus one for scenes. Example: 30 ids make 31
     // calls, 31 × 86400 / 7000 = 382.6, rounded up to 383 s, which beats the 300 s default. With
     // 20 ids, 21 calls give 260 s and the 300 s default wins.
-    var calls = held.Select(x => x.DeviceId).Distinct().Count() + 1;  // +1 for the scenes call
+    var calls = devices.Select(x => x.DeviceId).Distinct().Count() + 1;  // +1 for the scenes call
     var paced = (int)Math.Ceiling(calls * 86400.0 / cBudget);
     var supplied = pollingSeconds <= 0 ? cDefault : pollingSeconds;
     return Math.Max(supplied, paced);
@@ -425,7 +424,7 @@ private void pollOnce()
     if (onConsole != null) onConsole("SwitchBot: one poll beat");
     if (_disposed || token == string.Empty) return;
     // Capturing the generation first lets every later step detect a relink during the beat.
-    var r = _generation;
+    var generation = _generation;
     Action go = null;
     JObject body;
     int discoveryCode;
@@ -453,7 +452,7 @@ private void pollOnce()
     // every held device goes unavailable below.
     foreach (var node in (list == null ? Enumerable.Empty<JObject>() : list.OfType<JObject>()))
     {
-        if (_disposed || r != _generation) return;
+        if (_disposed || generation != _generation) return;
         var id = SwitchBotJson.text(node["deviceId"]);
         var type = SwitchBotJson.text(node["deviceType"]);
         // Entries with no id, or not brought in by SwitchBotKinds, are skipped and so never land
@@ -465,7 +464,7 @@ private void pollOnce()
         go = null;
         lock (_requestLock)
         {
-            if (_disposed || _http == null || r != _generation) return;
+            if (_disposed || _http == null || generation != _generation) return;
             status = request(_http, "GET", "v1.1/devices/" + Uri.EscapeDataString(id) + "/status", null, out code) as JObject;
             answer = _http.Answered ? _http.Status : 0;
             // A 5xx answer short-circuits past recordVerdict, so a server error on one status read
@@ -480,7 +479,7 @@ private void pollOnce()
         // for example 161 for an offline device.
         foreach (var held in applyDevice(node, status, code)) seen.Add(held.ID);
     }
-    { var scenesNow = scenes; if (_scenesDue) { pollScenes(r); } else if (scenesNow != null && !scenesNow.isAvailable) { scenesNow.isAvailable = true; if (onUpdate != null) onUpdate(scenesNow); } }
+    { var scenesNow = scenes; if (_scenesDue) { pollScenes(generation); } else if (scenesNow != null && !scenesNow.isAvailable) { scenesNow.isAvailable = true; if (onUpdate != null) onUpdate(scenesNow); } }
     // Covers held devices not listed this beat, and those whose apply threw before finishing.
     foreach (var held in devices.Where(x => !seen.Contains(x.ID)))
     {
@@ -751,7 +750,7 @@ private void followUp(ISwitchBotDevice device, int remaining)
 private bool readState(ISwitchBotDevice device)
 {
     if (onConsole != null) onConsole("SwitchBot: one state read of device " + device.DeviceId);
-    int r = _generation;
+    int generation = _generation;
     Action go = null;
     JObject body;
     int code;
@@ -764,7 +763,7 @@ private bool readState(ISwitchBotDevice device)
     }
     if (go != null) go();
     // A relink during the read drops its answer.
-    if (!answered || r != _generation) return false;
+    if (!answered || generation != _generation) return false;
     foreach (var x in devices.Where(y => y.DeviceId == device.DeviceId))
     {
         var was = x.ToString();

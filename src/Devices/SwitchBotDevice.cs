@@ -30,7 +30,7 @@ namespace SOLNOTEC.Devices
             // Model holds the raw deviceType; the drivers copy it into Type and normalise it
             // before matching it against the kind lists.
             device.Model = SwitchBotJson.text(listed?["deviceType"]);
-            device.Manufacturer = "SwitchBot";
+            device.Manufacturer = SOLNOTECSwitchBot.Manufacturer;
             device.Address = owner.Address;
 
             // SwitchBotJson.text returns empty for a missing name, so an unnamed device is
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Devices
 
             // Checked before the status test, so these codes mark the device unavailable even when
             // the request carries no status.
-            if (code == 161 || code == 171)
+            if (code == SOLNOTECSwitchBot.cOffline || code == SOLNOTECSwitchBot.cHubOffline)
             {
                 device.isAvailable = false;
                 return;

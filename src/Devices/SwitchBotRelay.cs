@@ -65,19 +65,19 @@ namespace SOLNOTEC.Devices
                 if (status == null) return;
                 SwitchBotDevice.version(this, status);
 
-                bool? open = null;
+                bool? on = null;
                 // An outlet reads only its own switchStatusN key, so channel 3 reads
                 // switchStatus3. A whole device tries switchStatus, then isOn, then state.
                 if (Channel > 0)
-                    open = SwitchBotJson.flag(status[string.Format("switchStatus{0}", Channel)]);
+                    on = SwitchBotJson.flag(status[string.Format("switchStatus{0}", Channel)]);
                 else
-                    open = SwitchBotJson.flag(status["switchStatus"])
+                    on = SwitchBotJson.flag(status["switchStatus"])
                         ?? SwitchBotJson.flag(status["isOn"])
                         ?? SwitchBotJson.flag(status["state"]);
                 // When no key is recognised, isOn and state keep their last values.
-                if (!open.HasValue) return;
+                if (!on.HasValue) return;
 
-                isOn = open.Value;
+                isOn = on.Value;
                 state = isOn ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
             }
             catch (Exception ex)
@@ -91,13 +91,13 @@ namespace SOLNOTEC.Devices
         /// status poll corrects it. The channel goes as the command parameter, or null for a whole
         /// device.
         /// </summary>
-        void apply(bool open)
+        void setPower(bool on)
         {
             onConsole?.Invoke(string.Format(
-                "relay: optimistic {1} for device {0}", ID, open));
-            isOn = open;                                    // set true/false — never !x
-            state = open ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
-            Owner.sendCommand(this, open ? "turnOn" : "turnOff",
+                "relay: optimistic {1} for device {0}", ID, on));
+            isOn = on;                                      // set true/false — never !x
+            state = on ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
+            Owner.sendCommand(this, on ? "turnOn" : "turnOff",
                 Channel > 0 ? Channel.ToString() : null);
         }
 
@@ -108,13 +108,13 @@ namespace SOLNOTEC.Devices
         public override void setClose()
         {
             onConsole?.Invoke("relay: setClose for device " + ID);
-            apply(true);
+            setPower(true);
         }
 
         public override void setOpen()
         {
             onConsole?.Invoke("relay: setOpen for device " + ID);
-            apply(false);
+            setPower(false);
         }
     }
 }

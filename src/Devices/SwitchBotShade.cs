@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
         // tilt direction + optimistic window: the position we commanded until the
         // API catches up, and how many polls have passed since
         string tilt = "SetTilt";
-        System.Nullable<double> commanded;
+        double? commanded;
         int polls;
 
         public SwitchBotShade(SOLNOTECSwitchBot owner, JObject listed)
